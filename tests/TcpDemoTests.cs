@@ -56,8 +56,7 @@ public class TcpDemoTests : IDisposable {
 		Start();
 		WaitFor("Apertura del puerto Exitosa: /dev/ttyUSB0");
 		WaitFor("IP:127.0.0.1");
-		run.Kill(true);
-		run.WaitForExit();
+		Dispose();
 		Start("--no-printer");
 		WaitFor("Error en la apertura del puerto o no hay impresora fiscal disponible");
 	}
