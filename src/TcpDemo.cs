@@ -58,6 +58,8 @@ internal class TcpDemo {
 						BinaryWriter oB=new BinaryWriter(stream);
 						int i;
 
+						// Wait up to a second for the client's data.
+						client.Client.Poll(1000000, SelectMode.SelectRead);
 						// Loop to receive all the data sent by the client.
 						while(client.Available!=0)
 						{   

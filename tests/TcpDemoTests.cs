@@ -31,18 +31,12 @@ public class TcpDemoTests : IDisposable {
 
 	string Output { get { lock (output) return output.ToString(); } }
 
-	// The server reads only what has arrived when it accepts a connection, and closes it otherwise: try again then.
 	string Send(string command) {
 		WaitFor("En escucha...");
-		for (int i = 0; ; i++) {
-			using (TcpClient client = new TcpClient("127.0.0.1", 80)) {
-				NetworkStream stream = client.GetStream();
-				stream.Write(Encoding.ASCII.GetBytes(command));
-				try {
-					return new BinaryReader(stream).ReadString();
-				} catch (EndOfStreamException) when (i < 5) {
-				}
-			}
+		using (TcpClient client = new TcpClient("127.0.0.1", 80)) {
+			NetworkStream stream = client.GetStream();
+			stream.Write(Encoding.ASCII.GetBytes(command));
+			return new BinaryReader(stream).ReadString();
 		}
 	}
 
@@ -85,6 +79,7 @@ public class TcpDemoTests : IDisposable {
 	[Fact]
 	public void ListenerErrorPath() {
 		TcpListener taken = new TcpListener(IPAddress.Loopback, 80);
+		taken.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
 		taken.Start();
 		try {
 			Start();
