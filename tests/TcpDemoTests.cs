@@ -16,9 +16,10 @@ public class TcpDemoTests : IDisposable {
 		run = Process.Start(new ProcessStartInfo("sh", "stubs/start.sh " + args) {
 			WorkingDirectory = Path.Combine(AppContext.BaseDirectory, "../../../.."),
 			RedirectStandardInput = true, RedirectStandardOutput = true });
+		StreamReader stdout = run.StandardOutput;
 		new Thread(() => {
 			int c;
-			while ((c = run.StandardOutput.Read()) >= 0)
+			while ((c = stdout.Read()) >= 0)
 				lock (output) output.Append((char)c);
 		}) { IsBackground = true }.Start();
 	}
