@@ -26,6 +26,8 @@ internal class TcpDemo {
 
 	
 		for (int x = 0; x < Puerto.Length; x++){
+			if (tf != null)
+				tf.CloseFpCtrl();
 			tf = new Tfhka();
 			tf.OpenFpCtrl(Puerto[x]);
     		if (tf.StatusPort && tf.CheckFPrinter()) 
@@ -37,7 +39,7 @@ internal class TcpDemo {
 					
 					IPHostEntry ipEntry = Dns.GetHostEntry(Dns.GetHostEntry("localhost").HostName);
 					IPAddress[] addr = ipEntry.AddressList;
-					string ip = (addr[1]).ToString();
+					string ip = (addr[Math.Min(1,addr.Length-1)]).ToString();
 					IPAddress IpA=IPAddress.Parse(ip);
 					Console.WriteLine("IP:"+ip);
 					server = new TcpListener(IpA, port);
@@ -147,7 +149,7 @@ internal class TcpDemo {
 				
 				Console.WriteLine("\nPresiona una tecla para continuar...");
 				Console.Read();
-			}else if(x==Puerto.Length-1){
+			}else if(x==Puerto.Length-1 && server==null){
 				Console.WriteLine("Error en la apertura del puerto o no hay impresora fiscal disponible\n");
 				Console.WriteLine("\nPresiona una tecla para salir...");
 				Console.Read();

@@ -25,6 +25,13 @@ namespace TfhkaNet.IF.VE {
 			return StatusPort;
 		}
 
+		public void CloseFpCtrl() {
+			if (rd != null)
+				rd.Close();
+			if (wr != null)
+				wr.Close();
+		}
+
 		public bool CheckFPrinter() { return Query(new byte[] { ENQ }) && SerialPortInputBuffer[0] == STX; }
 		public void GetPrinterStatus() { Query(new byte[] { ENQ }); }
 		public void GetS1PrinterData() { Cmd("S1"); }

@@ -8,6 +8,7 @@ using System.Threading;
 using Xunit;
 
 // Each test starts the program as a user does, with stubs/start.sh; they share port 80 and /dev/ttyUSB0.
+// Here localhost has one address, 127.0.0.1, which the program listens on.
 public class TcpDemoTests : IDisposable {
 	Process run;
 	StringBuilder output = new StringBuilder();
@@ -44,6 +45,14 @@ public class TcpDemoTests : IDisposable {
 	public void Dispose() {
 		run.Kill(true);
 		run.WaitForExit();
+		// The program itself can outlive the shell by a moment, still listening on port 80.
+		for (int i = 0; i < 50; i++)
+			try {
+				new TcpClient("127.0.0.1", 80).Close();
+				Thread.Sleep(100);
+			} catch (SocketException) {
+				break;
+			}
 	}
 
 	[Fact]
