@@ -127,7 +127,6 @@ internal class TcpDemo {
 							else
 								oB.Write("NAK");
 							
-							System.Text.Encoding.ASCII.GetBytes(data);
 							Console.WriteLine("Sent: {0}", data);
 						}
 
